@@ -1,0 +1,92 @@
+namespace CommunicationServer.Protocols
+{
+  /// <summary>
+  /// Versions stay -1 when missing or unparsable; Name stays empty when no system table node
+  /// exists.
+  /// </summary>
+  public class DatabaseInfo
+  {
+    public long SchemaVersion { get; private set; }
+
+    public long DataVersion { get; private set; }
+
+    public string Name { get; private set; }
+
+    internal DatabaseInfo(System.Xml.XmlElement xmlElement)
+    {
+      SchemaVersion = -1;
+      DataVersion = -1;
+      Name = string.Empty;
+
+      Parse(xmlElement);
+    }
+
+    void Parse(System.Xml.XmlElement xmlElement)
+    {
+      // Without a system table node the versions are not read at all.
+      if (!SetUpName(xmlElement))
+        return;
+
+      SetUpSchemaVersion(xmlElement);
+      SetUpDataVersion(xmlElement);
+    }
+
+    bool SetUpName(System.Xml.XmlElement xmlElement)
+    {
+      var nameNode = xmlElement.SelectSingleNode(DatabaseHelper.SystemTableNodeType);
+      if (nameNode == null)
+        return false;
+
+      // Value of an element node is null in System.Xml, so Name may be null here rather than
+      // empty.
+      Name = nameNode.Value;
+
+      return true;
+    }
+
+    bool SetUpSchemaVersion(System.Xml.XmlElement xmlElement)
+    {
+      var xpath = string.Format("{0}/{1}[@Name='SchemaVersion']/@ValueAsString",
+                                DatabaseHelper.SystemTableNodeType,
+                                DatabaseHelper.SystemTableValueNodeType);
+
+      var schemaVersionNode = xmlElement.SelectSingleNode(xpath);
+      if (schemaVersionNode == null)
+        return false;
+
+      // A value that does not parse as long is ignored and SchemaVersion keeps -1, yet the method
+      // still reports true.
+      try
+      {
+        SchemaVersion = long.Parse(schemaVersionNode.Value);
+      }
+      catch (System.Exception)
+      {
+      }
+
+      return true;
+    }
+
+    bool SetUpDataVersion(System.Xml.XmlElement xmlElement)
+    {
+      var xpath = string.Format("{0}/{1}[@Name='DataVersion']/@ValueAsString",
+                                DatabaseHelper.SystemTableNodeType,
+                                DatabaseHelper.SystemTableValueNodeType);
+
+      var dataVersion = xmlElement.SelectSingleNode(xpath);
+      if (dataVersion == null)
+        return false;
+
+      // Parse failures are swallowed, leaving DataVersion at -1 while returning true.
+      try
+      {
+        DataVersion = long.Parse(dataVersion.Value);
+      }
+      catch (System.Exception)
+      {
+      }
+
+      return true;
+    }
+  }
+}
