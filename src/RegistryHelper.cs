@@ -38,7 +38,7 @@ namespace CommunicationServer.Protocols
     const string FontLinkRegistryKey = @"SOFTWARE\Microsoft\FontLink\SystemLink\";
 
     /// <summary>
-    /// Coredll exists only on Windows CE, so FlushRegistry fails elsewhere.
+    /// Coredll exists only on Windows CE, so FlushRegistry does nothing elsewhere.
     /// </summary>
     [DllImport("Coredll", EntryPoint = "RegFlushKey")]
     extern static int RegFlushKey(uint key);
@@ -56,6 +56,11 @@ namespace CommunicationServer.Protocols
     /// </summary>
     internal static void FlushRegistry()
     {
+      if (!IsWinCEPlatform)
+      {
+        return;
+      }
+
       RegFlushKey(HKEY_CLASSES_ROOT);
       RegFlushKey(HKEY_CURRENT_USER);
       RegFlushKey(HKEY_LOCAL_MACHINE);
@@ -149,6 +154,11 @@ namespace CommunicationServer.Protocols
 
     internal static void DeleteAllFontLinkRegistryValues()
     {
+      if (!IsWinCEPlatform)
+      {
+        return;
+      }
+
       using (var registryKey = Registry.LocalMachine.OpenSubKey(FontLinkRegistryKey, true))
       {
         if (registryKey != null)

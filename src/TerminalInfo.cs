@@ -107,6 +107,10 @@ namespace CommunicationServer.Protocols {
                         TerminalHwID = m_BeHwApi.HwType.ToString();
                     }
 
+                    if (string.IsNullOrEmpty(ImageVersion)) {
+                        ImageVersion = GetImageVersion();
+                    }
+
                     if (string.IsNullOrEmpty(ActiveIME)) {
                         ActiveIME = GetActiveIME();
                     }
