@@ -37,9 +37,8 @@ namespace CommunicationServer.Protocols
       if (nameNode == null)
         return false;
 
-      // Value of an element node is null in System.Xml, so Name may be null here rather than
-      // empty.
-      Name = nameNode.Value;
+      // The system table node names the database file it was read from.
+      Name = ((System.Xml.XmlElement)nameNode).GetAttribute("FileName");
 
       return true;
     }

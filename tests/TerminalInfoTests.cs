@@ -98,6 +98,7 @@ namespace CommunicationServer.Protocols.Tests
       var databaseInfo = terminalInfo.GetDatabaseInfo(Path.Combine(m_ProjectFolder, "Data.sdf"));
       Assert.Equal(7, databaseInfo.SchemaVersion);
       Assert.Equal(12, databaseInfo.DataVersion);
+      Assert.Equal("Data.sdf", databaseInfo.Name);
     }
 
     [Fact]
