@@ -40,7 +40,7 @@ namespace CommunicationServer.Protocols
                 if (RootNode.HasChildNodes)
                 {
                     XmlNode rootNode = RootNode.FirstChild;
-                    while(rootNode.HasChildNodes)
+                    while(rootNode.FirstChild is XmlElement)
                     {
                         rootNode = rootNode.FirstChild;
                     }

@@ -67,6 +67,7 @@ namespace CommunicationServer.Protocols.Tests
     public void UnhandledCommandTypeAnswersWithError(string commandTypeAttribute, string error)
     {
       var request = Receiver.NewCommand(CommandTypes.FileTransfer);
+      request.AddCommand(CommandEnum.TerminalSettings, CommandDataType.ChildNode, "Note", "weld line 2");
       if (commandTypeAttribute != null)
         request.RootNode.SetAttribute("CommandType", commandTypeAttribute);
 
