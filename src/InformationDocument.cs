@@ -85,7 +85,8 @@ namespace CommunicationServer.Protocols
             }
             catch (Exception)
             {
-                return;
+                inStream = null;
+                throw;
             }
             finally
             {
@@ -99,6 +100,7 @@ namespace CommunicationServer.Protocols
                     }
                     catch (XmlException)
                     {
+                        throw;
                     }
                     finally
                     {
@@ -120,6 +122,8 @@ namespace CommunicationServer.Protocols
             {
                 bufferSize = 1024 < filelength ? BufferLength : (int)filelength;
                 int readBytes = inStream.Read(m_Buffer, 0, bufferSize);
+                if (readBytes == 0)
+                    throw new EndOfStreamException();
                 outStrem.Write(m_Buffer, 0, readBytes);
 
                 filelength -= readBytes;

@@ -113,8 +113,9 @@ namespace CommunicationServer.Protocols
         throw new InvalidOperationException("The MessageReceiver has not been setup");
       }
 
-      // Only IOException counts against the three retries; any successful message resets the
-      // count, and other exceptions loop with no limit until Abort is set.
+      // Only IOException and ObjectDisposedException count against the three retries; any
+      // successful message resets the count, and other exceptions loop with no limit until Abort
+      // is set.
       for (int retries = RECEIVE_RETRIES; !Abort && retries > 0; )
       {
         ITransferObject message = null;
@@ -133,6 +134,9 @@ namespace CommunicationServer.Protocols
         catch (InvalidOperationException e)
         {
           FireError( new ErrorEventArgs( e ) );
+
+          if (e is ObjectDisposedException)
+            retries--;  // A closed stream fails on every read
         }
         catch (IOException e)
         {

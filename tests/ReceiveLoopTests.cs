@@ -37,5 +37,36 @@ namespace CommunicationServer.Protocols.Tests
       Assert.Equal(4, receiver.Errors.Count);
       Assert.All(receiver.Errors.GetRange(1, 3), error => Assert.IsAssignableFrom<IOException>(error));
     }
+
+    [Fact]
+    public void AMessageCutShortIsNotReceivedAndCountsAsAStreamFailure()
+    {
+      var stream = new MemoryStream();
+      ((ITransferObject)Receiver.CommandOf(Receiver.NewCommand(CommandTypes.TransferReady))).Send(new BinaryWriter(stream));
+      stream.SetLength(stream.Length - 5);
+      stream.Position = 0;
+
+      var receiver = Receiver.Receive(stream);
+
+      Assert.Empty(receiver.Messages);
+      Assert.Equal(3, receiver.Errors.Count);
+      Assert.All(receiver.Errors, error => Assert.IsType<EndOfStreamException>(error));
+    }
+
+    [Fact]
+    public void AClosedStreamEndsTheLoopAfterThreeFailures()
+    {
+      var stream = new MemoryStream();
+      ((ITransferObject)Receiver.CommandOf(Receiver.NewCommand(CommandTypes.TransferReady))).Send(new BinaryWriter(stream));
+      stream.Position = 0;
+      var receiver = new Receiver();
+      ((ITransferServerService)receiver).MessageReceived += (sender, e) => stream.Close();
+
+      receiver.Run(stream);
+
+      Assert.Single(receiver.Messages);
+      Assert.Equal(3, receiver.Errors.Count);
+      Assert.All(receiver.Errors, error => Assert.IsType<ObjectDisposedException>(error));
+    }
   }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using System.Xml;
 using CommunicationServer.Protocols.Interfaces;
 
@@ -43,9 +44,16 @@ namespace CommunicationServer.Protocols.Tests
 
     public static Receiver Receive(Stream stream)
     {
-      var receiver = new Receiver();
-      receiver.ReceiveMessage(stream);
-      return receiver;
+      return new Receiver().Run(stream);
+    }
+
+    /// <summary>
+    /// Receives until the loop ends; a loop still running after ten seconds fails the test instead of hanging it.
+    /// </summary>
+    public Receiver Run(Stream stream)
+    {
+      Xunit.Assert.True(Task.Run(() => ReceiveMessage(stream)).Wait(10000), "The receive loop did not end");
+      return this;
     }
 
     public static Command CommandOf(CommandParser parser)
