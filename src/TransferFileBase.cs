@@ -92,22 +92,22 @@ namespace CommunicationServer.Protocols {
 
         protected virtual void Send(BinaryWriter writer) {
             var infile = File.Open(m_Name, FileMode.Open, FileAccess.Read);
-            long filelength = infile.Length;
-
-            writer.Write((int) MessageType);
-
-            writer.Write(Path.GetFileName(infile.Name));
-
-            writer.Write(filelength);
-
-            // Send the last write time for the file, in UTC.
-            DateTime lastWriteTimeUtc = File.GetLastWriteTime(m_Name).ToUniversalTime();
-            writer.Write(lastWriteTimeUtc.ToString("o"));
-
-            //retain for later.
-            writer.Write(0);
-            writer.Write(m_Path);
             try {
+                long filelength = infile.Length;
+
+                writer.Write((int) MessageType);
+
+                writer.Write(Path.GetFileName(infile.Name));
+
+                writer.Write(filelength);
+
+                // Send the last write time for the file, in UTC.
+                DateTime lastWriteTimeUtc = File.GetLastWriteTime(m_Name).ToUniversalTime();
+                writer.Write(lastWriteTimeUtc.ToString("o"));
+
+                //retain for later.
+                writer.Write(0);
+                writer.Write(m_Path);
                 CopyStream(infile, writer.BaseStream, filelength);
             }
             finally {
@@ -129,6 +129,8 @@ namespace CommunicationServer.Protocols {
                 length = (((64*1024) < filelength) ? BufferLength : ((int) filelength));
 
                 int numOfBytesRead = inStream.Read(m_Buffer, 0, length);
+                if (numOfBytesRead == 0)
+                    throw new EndOfStreamException();
 
                 if (outStrem != null)
                     outStrem.Write(m_Buffer, 0, numOfBytesRead);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CommunicationServer.Protocols.Interfaces;
 using Xunit;
 
 namespace CommunicationServer.Protocols.Tests
@@ -71,6 +72,19 @@ namespace CommunicationServer.Protocols.Tests
 
       Assert.Equal("Error writing File.bin", Receiver.ParserOf(receiver.Messages[0]).Error);
       Assert.Equal(CommandTypes.TransferReady, Receiver.ParserOf(receiver.Messages[1]).ResponseType);
+    }
+
+    [Fact]
+    public void FileCutShortAnswersError()
+    {
+      var stream = new MemoryStream();
+      ((ITransferObject)new TransferMemoryStreamFile(CreateFile("File.bin", new byte[5000]))).Send(new BinaryWriter(stream));
+      stream.SetLength(stream.Length - 1000);
+      stream.Position = 0;
+
+      var receiver = Receiver.Receive(stream);
+
+      Assert.Equal("File.bin", Receiver.ParserOf(receiver.Messages[0]).Error);
     }
 
     [Fact]
