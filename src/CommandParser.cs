@@ -184,7 +184,7 @@ namespace CommunicationServer.Protocols
         /// <returns></returns>
         private CommandTypes GetCommandTypeInAttribute(string attribute)
         {
-            if (RootNode == null)
+            if (RootNode == null || RootNode.GetAttribute(attribute) == String.Empty)
                 return CommandTypes.None;
 
             return (CommandTypes)Enum.Parse(typeof(CommandTypes), RootNode.GetAttribute(attribute), false);

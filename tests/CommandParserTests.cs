@@ -16,6 +16,7 @@ namespace CommunicationServer.Protocols.Tests
       var document = parser.GetCommandDocument();
       var read = new CommandParser(ref document);
       Assert.Equal(CommandTypes.DeleteFiles, read.CommandType);
+      Assert.Equal(CommandTypes.None, read.ResponseType);
       Assert.Equal("Keyboard", read.GetCommand(CommandEnum.TerminalSettings, CommandDataType.Attribute, "DefaultIME"));
       Assert.Equal("Keyboard", read.GetCommandAttribute("TerminalSettings", "DefaultIME"));
       Assert.Equal("<Cab Type=\"Cab\">Package</Cab>", read.GetCommand(CommandEnum.UninstallCab, CommandDataType.ChildNode, null));
