@@ -48,9 +48,9 @@ namespace CommunicationServer.Protocols
 
     void AddSystemTableInfo(XmlElement parentElement)
     {
-      // Max database size is in megabytes for SQL Server Compact; the path is quoted, so a path
-      // containing a single quote breaks the string.
-      var connectionString = string.Format("data source='{0}';max database size=4000", m_DatabaseFilePath);
+      // Max database size is in megabytes for SQL Server Compact; the path is quoted, so a single
+      // quote in it is doubled.
+      var connectionString = string.Format("data source='{0}';max database size=4000", m_DatabaseFilePath.Replace("'", "''"));
 
       using (var connection = new SqlCeConnection(connectionString))
       {

@@ -218,8 +218,7 @@ namespace CommunicationServer.Protocols
     }
 
     /// <summary>
-    /// Creates the key when absent; returns false off Windows CE or on any failure. The opened key
-    /// is not closed.
+    /// Creates the key when absent; returns false off Windows CE or on any failure.
     /// </summary>
     internal static bool SetRegistryKeyValue(RegistryKey rootKey, string keyName, string valueName, object value)
     {
@@ -237,6 +236,7 @@ namespace CommunicationServer.Protocols
         }
 
         subKey.SetValue(valueName, value);
+        subKey.Close();
       }
       catch (System.Exception)
       {

@@ -466,7 +466,9 @@ namespace CommunicationServer.Protocols {
             UInt32 sectorsPerCluster, bytesPerSector, freeClusters, totalClusters;
             string freeSpaceInGb = "Could not retrieve free space";
             try {
-                GetDiskFreeSpace(drive, out sectorsPerCluster, out bytesPerSector, out freeClusters, out totalClusters);
+                if (!GetDiskFreeSpace(drive, out sectorsPerCluster, out bytesPerSector, out freeClusters, out totalClusters)) {
+                    return freeSpaceInGb;
+                }
 
                 var displayFreeSpaceInBytes = (long) freeClusters*sectorsPerCluster*bytesPerSector;
 
