@@ -41,10 +41,8 @@ namespace CommunicationServer.Protocols.Tests
     [Fact]
     public void AMessageCutShortIsNotReceivedAndCountsAsAStreamFailure()
     {
-      var stream = new MemoryStream();
-      ((ITransferObject)Receiver.CommandOf(Receiver.NewCommand(CommandTypes.TransferReady))).Send(new BinaryWriter(stream));
+      var stream = Receiver.StreamOf(Receiver.CommandOf(Receiver.NewCommand(CommandTypes.TransferReady)));
       stream.SetLength(stream.Length - 5);
-      stream.Position = 0;
 
       var receiver = Receiver.Receive(stream);
 
@@ -56,9 +54,7 @@ namespace CommunicationServer.Protocols.Tests
     [Fact]
     public void AClosedStreamEndsTheLoopAfterThreeFailures()
     {
-      var stream = new MemoryStream();
-      ((ITransferObject)Receiver.CommandOf(Receiver.NewCommand(CommandTypes.TransferReady))).Send(new BinaryWriter(stream));
-      stream.Position = 0;
+      var stream = Receiver.StreamOf(Receiver.CommandOf(Receiver.NewCommand(CommandTypes.TransferReady)));
       var receiver = new Receiver();
       ((ITransferServerService)receiver).MessageReceived += (sender, e) => stream.Close();
 

@@ -34,12 +34,17 @@ namespace CommunicationServer.Protocols.Tests
     /// </summary>
     public static Receiver Receive(params ITransferObject[] messages)
     {
+      return Receive(StreamOf(messages));
+    }
+
+    public static MemoryStream StreamOf(params ITransferObject[] messages)
+    {
       var stream = new MemoryStream();
       var writer = new BinaryWriter(stream);
       foreach (var message in messages)
         message.Send(writer);
       stream.Position = 0;
-      return Receive(stream);
+      return stream;
     }
 
     public static Receiver Receive(Stream stream)

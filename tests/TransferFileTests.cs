@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CommunicationServer.Protocols.Interfaces;
 using Xunit;
 
 namespace CommunicationServer.Protocols.Tests
@@ -77,10 +76,8 @@ namespace CommunicationServer.Protocols.Tests
     [Fact]
     public void FileCutShortAnswersError()
     {
-      var stream = new MemoryStream();
-      ((ITransferObject)new TransferMemoryStreamFile(CreateFile("File.bin", new byte[5000]))).Send(new BinaryWriter(stream));
+      var stream = Receiver.StreamOf(new TransferMemoryStreamFile(CreateFile("File.bin", new byte[5000])));
       stream.SetLength(stream.Length - 1000);
-      stream.Position = 0;
 
       var receiver = Receiver.Receive(stream);
 
