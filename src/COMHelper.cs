@@ -125,8 +125,8 @@ namespace CommunicationServer.Protocols
             if (m_ModuleHandle == IntPtr.Zero)
                 return false;
 
-            var processAddress = GetProcAddress(m_ModuleHandle, methodName);
-            return processAddress != IntPtr.Zero;
+            var procAddress = GetProcAddress(m_ModuleHandle, methodName);
+            return procAddress != IntPtr.Zero;
         }
     }
 
@@ -177,8 +177,8 @@ namespace CommunicationServer.Protocols
             if (m_ModuleHandle == IntPtr.Zero)
                 return false;
 
-            var processAddress = GetProcAddress(m_ModuleHandle, methodName);
-            return processAddress != IntPtr.Zero;
+            var procAddress = GetProcAddress(m_ModuleHandle, methodName);
+            return procAddress != IntPtr.Zero;
         }
     }
 }

@@ -72,14 +72,14 @@ namespace CommunicationServer.Protocols
                                 DatabaseHelper.SystemTableNodeType,
                                 DatabaseHelper.SystemTableValueNodeType);
 
-      var dataVersion = xmlElement.SelectSingleNode(xpath);
-      if (dataVersion == null)
+      var dataVersionNode = xmlElement.SelectSingleNode(xpath);
+      if (dataVersionNode == null)
         return false;
 
       // Parse failures are swallowed, leaving DataVersion at -1 while returning true.
       try
       {
-        DataVersion = long.Parse(dataVersion.Value);
+        DataVersion = long.Parse(dataVersionNode.Value);
       }
       catch (System.Exception)
       {

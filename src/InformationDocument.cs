@@ -115,7 +115,7 @@ namespace CommunicationServer.Protocols
             }
         }
 
-        private void CopyStream(Stream inStream, Stream outStrem, long filelength)
+        private void CopyStream(Stream inStream, Stream outStream, long filelength)
         {
             Int32 bufferSize = 0;
             while (filelength > 0)
@@ -124,7 +124,7 @@ namespace CommunicationServer.Protocols
                 int readBytes = inStream.Read(m_Buffer, 0, bufferSize);
                 if (readBytes == 0)
                     throw new EndOfStreamException();
-                outStrem.Write(m_Buffer, 0, readBytes);
+                outStream.Write(m_Buffer, 0, readBytes);
 
                 filelength -= readBytes;
             }

@@ -39,12 +39,12 @@ namespace CommunicationServer.Protocols
 
                 if (RootNode.HasChildNodes)
                 {
-                    XmlNode rootNode = RootNode.FirstChild;
-                    while(rootNode.FirstChild is XmlElement)
+                    XmlNode childNode = RootNode.FirstChild;
+                    while(childNode.FirstChild is XmlElement)
                     {
-                        rootNode = rootNode.FirstChild;
+                        childNode = childNode.FirstChild;
                     }
-                    return rootNode as XmlElement;
+                    return childNode as XmlElement;
                 }
                 
                 return RootNode;

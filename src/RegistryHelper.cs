@@ -88,9 +88,9 @@ namespace CommunicationServer.Protocols
 
       arguments += "\"" + filePath + "\"";
 
-      using (var processMonitorFontSelfreg = Process.Start("regsvrce.exe", arguments))
+      using (var process = Process.Start("regsvrce.exe", arguments))
       {
-        processMonitorFontSelfreg.WaitForExit();
+        process.WaitForExit();
       }
 
       FlushRegistry();
@@ -140,13 +140,13 @@ namespace CommunicationServer.Protocols
     {
       // Read before the empty check; with an empty value the built key path is unused.
       var keyboardGuid = GetRegistryKeyValue(Registry.LocalMachine, InstalledCabsRegistryKey + cabName, CLSIDKeyValueName);
-      var cabNameRegistryKey = CLSIDRegistryKey + "\\{" + keyboardGuid + "}\\IsSIPInputMethod";
+      var inputMethodRegistryKey = CLSIDRegistryKey + "\\{" + keyboardGuid + "}\\IsSIPInputMethod";
 
       if (!string.IsNullOrEmpty(keyboardGuid))
       {
         // Clearing IsSIPInputMethod hides the input method before the package is flagged for
         // deletion.
-        SetRegistryKeyValue(Registry.ClassesRoot, cabNameRegistryKey, "Default", "0");
+        SetRegistryKeyValue(Registry.ClassesRoot, inputMethodRegistryKey, "Default", "0");
         SetRegistryKeyValue(Registry.LocalMachine, InstalledCabsRegistryKey + cabName, MarkedForDeleteKeyValueName, "1");
         FlushRegistry();
       }

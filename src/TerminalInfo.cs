@@ -50,7 +50,7 @@ namespace CommunicationServer.Protocols {
 
         [DllImport("BeHwApi", EntryPoint = "GetImageVersion")]
         private static extern int
-            BeHWAPI_GetImageVersion(ref int varsionMajor, ref int varsionMinor, ref int versionBuild);
+            BeHWAPI_GetImageVersion(ref int versionMajor, ref int versionMinor, ref int versionBuild);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool GetDiskFreeSpace(String lpRootPathName,
@@ -91,8 +91,8 @@ namespace CommunicationServer.Protocols {
                 return;
             }
 
-            var terminalTypes = (CommandTypes) Enum.Parse(typeof (CommandTypes), xmlType, false);
-            switch (terminalTypes) {
+            var commandType = (CommandTypes) Enum.Parse(typeof (CommandTypes), xmlType, false);
+            switch (commandType) {
                 case CommandTypes.TerminalInfo:
                     if (string.IsNullOrEmpty(TerminalBrandName)) {
                         IsWindowsCE = IsWinCEPlatform;
@@ -121,8 +121,8 @@ namespace CommunicationServer.Protocols {
                         XmlElement systemInformation = AddNode(RootNode, TerminalInfoPart.SystemInformation.ToString(),
                                                                "Name",
                                                                TerminalInfoPart.SystemInformation.ToString(), true);
-                        Dictionary<string, string> SystemInformationDictionary = GetSystemInformation();
-                        foreach (KeyValuePair<string, string> aSystemInformation in SystemInformationDictionary) {
+                        Dictionary<string, string> systemInformationDictionary = GetSystemInformation();
+                        foreach (KeyValuePair<string, string> aSystemInformation in systemInformationDictionary) {
                             AddNode(systemInformation, aSystemInformation.Key, "Value", aSystemInformation.Value, true);
                         }
                     }
@@ -313,13 +313,13 @@ namespace CommunicationServer.Protocols {
                     m_SystemInformation = new Dictionary<string, string>();
                 }
                 if (m_SystemInformation.Count == 0) {
-                    XmlElement fileInfoElement = GetSystemInformationInfo();
+                    XmlElement systemInformationElement = GetSystemInformationInfo();
 
-                    if (fileInfoElement == null) {
+                    if (systemInformationElement == null) {
                         return m_SystemInformation;
                     }
 
-                    foreach (XmlElement systemInfo in fileInfoElement.ChildNodes) {
+                    foreach (XmlElement systemInfo in systemInformationElement.ChildNodes) {
                         m_SystemInformation.Add(systemInfo.Name, systemInfo.Attributes.GetNamedItem("Value").Value);
                     }
                 }
@@ -390,9 +390,9 @@ namespace CommunicationServer.Protocols {
 
         private string GetActiveIME() {
             if (Environment.OSVersion.Platform == PlatformID.WinCE) {
-                const string hklmCurrentUserKeyboard = "keyboard layout\\Preload\\2";
+                const string preloadKeyboardKey = "keyboard layout\\Preload\\2";
                 string preLoadedIme = RegistryHelper.GetRegistryKeyValue(Registry.CurrentUser,
-                                                                         hklmCurrentUserKeyboard,
+                                                                         preloadKeyboardKey,
                                                                          "Default");
                 if (string.IsNullOrEmpty(preLoadedIme)) {
                     return NoPreloadedIME;

@@ -123,7 +123,7 @@ namespace CommunicationServer.Protocols {
             }
         }
 
-        protected void CopyStream(Stream inStream, Stream outStrem, long filelength) {
+        protected void CopyStream(Stream inStream, Stream outStream, long filelength) {
             int length = 0;
             while (filelength > 0) {
                 length = (((64*1024) < filelength) ? BufferLength : ((int) filelength));
@@ -132,8 +132,8 @@ namespace CommunicationServer.Protocols {
                 if (numOfBytesRead == 0)
                     throw new EndOfStreamException();
 
-                if (outStrem != null)
-                    outStrem.Write(m_Buffer, 0, numOfBytesRead);
+                if (outStream != null)
+                    outStream.Write(m_Buffer, 0, numOfBytesRead);
 
                 filelength -= numOfBytesRead;
             }
