@@ -207,9 +207,7 @@ namespace CommunicationServer.Protocols
                 {
                     try
                     {
-                        var comHelper = COMHelperFactory.CreateComHelper(file);
-                        
-                        using (comHelper)
+                        using (var comHelper = COMHelperFactory.CreateComHelper(file))
                         {
                             if (comHelper.ShouldSelfRegister())
                             {

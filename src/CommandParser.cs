@@ -33,11 +33,9 @@ namespace CommunicationServer.Protocols
         private XmlDocument InitializeCommandDocument()
         {
             var xmlDocument = new XmlDocument();
-            XmlElement rootElement;
-
             XmlDeclaration xmldecl = xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null);
 
-            rootElement = xmlDocument.CreateElement(RootNodeName);
+            XmlElement rootElement = xmlDocument.CreateElement(RootNodeName);
             xmlDocument.InsertBefore(xmldecl, xmlDocument.DocumentElement);
 
             xmlDocument.AppendChild(rootElement);

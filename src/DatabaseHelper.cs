@@ -29,10 +29,9 @@ namespace CommunicationServer.Protocols
     /// </summary>
     public static bool IsDatabaseFile(string filePath)
     {
-      return (File.Exists(filePath) &&
-              global::System.IO.Path.GetExtension(filePath).Equals(string.Format(".{0}",
-                                                            Protocols.CommunicationServerConstants.DatabaseFileExtension),
-                                                            StringComparison.OrdinalIgnoreCase));
+      return File.Exists(filePath) &&
+             Path.GetExtension(filePath).Equals(string.Format(".{0}", CommunicationServerConstants.DatabaseFileExtension),
+                                                StringComparison.OrdinalIgnoreCase);
     }
 
     public void AddSystemTablesInfo(XmlElement parentElement)
@@ -91,8 +90,7 @@ namespace CommunicationServer.Protocols
         {
           // CloseConnection closes the connection when the reader is disposed, before the outer
           // using disposes it again.
-          var result = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.CloseConnection);
-          return result;
+          return command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.CloseConnection);
         }
         catch (SqlCeException)
         {

@@ -1,3 +1,5 @@
+using System.Xml;
+
 namespace CommunicationServer.Protocols
 {
   /// <summary>
@@ -12,7 +14,7 @@ namespace CommunicationServer.Protocols
 
     public string Name { get; private set; }
 
-    internal DatabaseInfo(System.Xml.XmlElement xmlElement)
+    internal DatabaseInfo(XmlElement xmlElement)
     {
       SchemaVersion = -1;
       DataVersion = -1;
@@ -21,7 +23,7 @@ namespace CommunicationServer.Protocols
       Parse(xmlElement);
     }
 
-    void Parse(System.Xml.XmlElement xmlElement)
+    void Parse(XmlElement xmlElement)
     {
       // Without a system table node the versions are not read at all.
       if (!SetUpName(xmlElement))
@@ -31,19 +33,19 @@ namespace CommunicationServer.Protocols
       SetUpDataVersion(xmlElement);
     }
 
-    bool SetUpName(System.Xml.XmlElement xmlElement)
+    bool SetUpName(XmlElement xmlElement)
     {
       var nameNode = xmlElement.SelectSingleNode(DatabaseHelper.SystemTableNodeType);
       if (nameNode == null)
         return false;
 
       // The system table node names the database file it was read from.
-      Name = ((System.Xml.XmlElement)nameNode).GetAttribute("FileName");
+      Name = ((XmlElement)nameNode).GetAttribute("FileName");
 
       return true;
     }
 
-    bool SetUpSchemaVersion(System.Xml.XmlElement xmlElement)
+    bool SetUpSchemaVersion(XmlElement xmlElement)
     {
       var xpath = string.Format("{0}/{1}[@Name='SchemaVersion']/@ValueAsString",
                                 DatabaseHelper.SystemTableNodeType,
@@ -66,7 +68,7 @@ namespace CommunicationServer.Protocols
       return true;
     }
 
-    bool SetUpDataVersion(System.Xml.XmlElement xmlElement)
+    bool SetUpDataVersion(XmlElement xmlElement)
     {
       var xpath = string.Format("{0}/{1}[@Name='DataVersion']/@ValueAsString",
                                 DatabaseHelper.SystemTableNodeType,

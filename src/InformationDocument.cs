@@ -120,7 +120,7 @@ namespace CommunicationServer.Protocols
             Int32 bufferSize = 0;
             while (filelength > 0)
             {
-                bufferSize = 1024 < filelength ? BufferLength : (int)filelength;
+                bufferSize = BufferLength < filelength ? BufferLength : (int)filelength;
                 int readBytes = inStream.Read(m_Buffer, 0, bufferSize);
                 if (readBytes == 0)
                     throw new EndOfStreamException();

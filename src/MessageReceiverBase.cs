@@ -123,7 +123,7 @@ namespace CommunicationServer.Protocols
         {
           // The first Int32 on the stream selects the message type; the rest is read by that
           // object.
-          message = MessageObjectFactory.CreateTransferObject((MessageType)(m_Reader.ReadInt32()));
+          message = MessageObjectFactory.CreateTransferObject((MessageType)m_Reader.ReadInt32());
           message.MessageReceiving += OnTransferObjectMessageReceiving;
           message.Receive(m_Reader);
           // Unhooked only on success; on an exception the discarded message keeps its handler.

@@ -96,8 +96,7 @@ namespace CommunicationServer.Protocols
 
             string searchWhat = isValueCaseSensitive ? value : value.ToLower();
             var node = parentElement.SelectSingleNode(String.Format(@".//{0}[@{1}=""{2}""]", valueType, valueID, searchWhat));
-            var element = node as XmlElement;
-            return element;
+            return node as XmlElement;
         }
 
         public virtual XmlElement AddNode(string parentType, string parentID, string parentValue, string valueType, string valueID, string value, bool isValueCaseSensitive)

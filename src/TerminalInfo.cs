@@ -435,7 +435,7 @@ namespace CommunicationServer.Protocols {
                     logicalDrivesAndFreeSpace.Append(@";");
                 }
                 logicalDrivesAndFreeSpace.Append(string.Format(@"{0}@{1}", logicalDrive,
-                                                               GetSizeOfLogicalDrive(@logicalDrive)));
+                                                               GetSizeOfLogicalDrive(logicalDrive)));
             }
             return logicalDrivesAndFreeSpace.ToString();
         }
@@ -473,8 +473,8 @@ namespace CommunicationServer.Protocols {
                 var displayFreeSpaceInBytes = (long) freeClusters*sectorsPerCluster*bytesPerSector;
 
                 decimal freeSpaceInKb = displayFreeSpaceInBytes/(decimal) 1024;
-                decimal freeSpaceInMb = freeSpaceInKb/(decimal) 1024;
-                decimal freeSpaceTotalInGb = freeSpaceInMb/(decimal) 1024;
+                decimal freeSpaceInMb = freeSpaceInKb/1024;
+                decimal freeSpaceTotalInGb = freeSpaceInMb/1024;
 
                 freeSpaceInGb = string.Format("{0} GB", freeSpaceTotalInGb.ToString());
             } catch (Exception) {
@@ -531,12 +531,11 @@ namespace CommunicationServer.Protocols {
         }
 
         private void GetFilesInDirectory(XmlElement folderElement, string path) {
-            string[] files = null;
             if (!Directory.Exists(path)) {
                 return;
             }
 
-            files = Directory.GetFiles(path);
+            string[] files = Directory.GetFiles(path);
 
             foreach (var file in files) {
                 var shortFileName = Path.GetFileName(file);
@@ -561,11 +560,10 @@ namespace CommunicationServer.Protocols {
         }
 
         private void GetDirectoriesInDirectory(XmlElement folderElement, string path) {
-            string[] directories = null;
             if (!Directory.Exists(path)) {
                 return;
             }
-            directories = Directory.GetDirectories(path);
+            string[] directories = Directory.GetDirectories(path);
 
             foreach (var directory in directories) {
                 var directoryElement = AddNode(folderElement, "Folder", "Name", directory, false);
@@ -575,15 +573,13 @@ namespace CommunicationServer.Protocols {
         }
 
         private XmlElement GetDirectoryInfo() {
-            XmlElement fileInfo = GetNode(TerminalInfoPart.DirectoryInfo.ToString(), "Name",
-                                          TerminalInfoPart.DirectoryInfo.ToString(), true);
-            return fileInfo;
+            return GetNode(TerminalInfoPart.DirectoryInfo.ToString(), "Name",
+                           TerminalInfoPart.DirectoryInfo.ToString(), true);
         }
 
         private XmlElement GetInstalledCabsInfo() {
-            XmlElement fileInfo = GetNode(TerminalInfoPart.InstalledCabs.ToString(), "Name",
-                                          TerminalInfoPart.InstalledCabs.ToString(), true);
-            return fileInfo;
+            return GetNode(TerminalInfoPart.InstalledCabs.ToString(), "Name",
+                           TerminalInfoPart.InstalledCabs.ToString(), true);
         }
 
         private string GetFlashDriveProjectGuid() {
@@ -628,7 +624,7 @@ namespace CommunicationServer.Protocols {
             IEnumerable<string> guid = from guidElement in root.Elements("Guid")
                                        select guidElement.Value;
             if (guid.Count() == 1) {
-                return guid.First<string>();
+                return guid.First();
             }
             return string.Empty;
         }

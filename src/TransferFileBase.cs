@@ -118,15 +118,14 @@ namespace CommunicationServer.Protocols {
 
         protected string Name {
             get {
-                var file = new FileInfo(m_Name);
-                return file.Name;
+                return new FileInfo(m_Name).Name;
             }
         }
 
         protected void CopyStream(Stream inStream, Stream outStream, long filelength) {
             int length = 0;
             while (filelength > 0) {
-                length = (((64*1024) < filelength) ? BufferLength : ((int) filelength));
+                length = BufferLength < filelength ? BufferLength : (int) filelength;
 
                 int numOfBytesRead = inStream.Read(m_Buffer, 0, length);
                 if (numOfBytesRead == 0)
