@@ -98,10 +98,6 @@ namespace CommunicationServer.Protocols
                     {
                         m_XmlDocument.Load(inStream);
                     }
-                    catch (XmlException)
-                    {
-                        throw;
-                    }
                     finally
                     {
                         inStream.Flush();
